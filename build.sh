@@ -5,6 +5,7 @@ set -e
 cd "$(dirname "$0")"
 rm -rf build && mkdir -p build/payload/Customer
 cp -R src/payload/. build/payload/
+mcs -target:winexe -r:System.Windows.Forms -r:System.Drawing -out:"build/payload/Customer/DalvoLor Titler Manager.exe" stubs/Manager.cs
 (cd build/payload && zip -qr ../payload.zip .)
 refs="-r:System.Windows.Forms -r:System.Drawing -r:System.IO.Compression -r:System.IO.Compression.FileSystem -resource:build/payload.zip,payload"
 mcs -target:winexe $refs -out:build/Setup.exe src/Setup.cs

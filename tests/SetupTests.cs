@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -98,5 +99,31 @@ public class SetupTests
             Assert.IsFalse(f.Controls[4].Enabled);
         }
         Assert.IsNull(Saved("Titler", "ui-language.txt")); Assert.IsNull(Saved("dalvolor-titler", "language.txt"));
+    }
+
+    [Test]
+    public void ActivationSavesLanguageAndStartsManager()
+    {
+        string manager = Path.Combine(data, "DalvoLor", "Titler", "Customer", "DalvoLor Titler Manager.exe");
+        using (var f = Open()) {
+            Click(f, 3); WaitForInstall(f);
+            string installed = f.Controls[5].Text;
+            ((ComboBox)f.Controls[1]).SelectedIndex = 0;
+            Click(f, 4);
+            var started = new List<int>();
+            // The started process holds its parent's command line until it has exec'd the Manager.
+            for (DateTime end = DateTime.Now.AddSeconds(20); started.Count == 0 && DateTime.Now < end; Thread.Sleep(50))
+                foreach (string proc in Directory.GetDirectories("/proc")) {
+                    int id;
+                    try { if (int.TryParse(Path.GetFileName(proc), out id) && File.ReadAllText(Path.Combine(proc, "cmdline")).Contains(manager)) started.Add(id); } catch (IOException) { }
+                }
+            foreach (int id in started) Process.GetProcessById(id).Kill();
+            Assert.AreEqual(1, started.Count, "the Manager was started once");
+            Assert.AreEqual(installed, f.Controls[5].Text, "no error is shown");
+            Assert.AreEqual("ko", Saved("Titler", "ui-language.txt")); Assert.AreEqual("ko", Saved("dalvolor-titler", "language.txt"));
+            File.Delete(manager);
+            Click(f, 4);
+            StringAssert.Contains("Cannot find the specified file", f.Controls[5].Text, "a missing Manager shows the error");
+        }
     }
 }
